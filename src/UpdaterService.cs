@@ -25,8 +25,6 @@ public sealed class UpdaterService
 
     public bool HasPendingUpdate => _setupUrl is not null;
 
-    public static bool IsInstalled => File.Exists(Path.Combine(AppContext.BaseDirectory, "unins000.exe"));
-
     public async Task<UpdateCheckResult> CheckAsync(CancellationToken ct)
     {
         _setupUrl = null;
@@ -47,7 +45,7 @@ public sealed class UpdaterService
         {
             return new UpdateCheckResult(UpdateCheckStatus.UpToDate, "Установлена последняя версия");
         }
-        if (!IsInstalled)
+        if (!File.Exists(Path.Combine(AppContext.BaseDirectory, "unins000.exe")))
         {
             return new UpdateCheckResult(UpdateCheckStatus.PortableRun, $"Версия {latest} — через Setup.exe");
         }

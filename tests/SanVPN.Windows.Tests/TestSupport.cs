@@ -70,6 +70,14 @@ internal static class TestSupport
         }
     }
 
+    public static MainForm Open(string showing)
+    {
+        var form = new MainForm();
+        form.Show();
+        PumpUntil(() => Shows(form, showing));
+        return form;
+    }
+
     public static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => All(c).Prepend(c));
 
     public static bool Shows(Control root, string text) => All(root).Any(c => c.Visible && c.Text == text);

@@ -14,9 +14,7 @@ public class WindowTests
     {
         OnUiThread(() =>
         {
-            using var form = new MainForm();
-            form.Show();
-            PumpUntil(() => Shows(form, "Войти"));
+            using var form = Open("Войти");
             Assert.True(Shows(form, "Вход"));
             Assert.True(Shows(form, "Email"));
             Assert.True(Shows(form, "Пароль"));
@@ -29,9 +27,7 @@ public class WindowTests
     {
         OnUiThread(() =>
         {
-            using var form = new MainForm();
-            form.Show();
-            PumpUntil(() => Shows(form, "Войти"));
+            using var form = Open("Войти");
             var boxes = All(form).OfType<TextBox>().ToList();
             boxes[0].Text = Ivan;
             boxes[1].Text = IvanPassword;
@@ -59,10 +55,8 @@ public class WindowTests
         File.AppendAllText(AppPaths.LogFile, "строка лога" + Environment.NewLine);
         OnUiThread(() =>
         {
-            using (var form = new MainForm())
+            using (var form = Open(Ivan))
             {
-                form.Show();
-                PumpUntil(() => Shows(form, Ivan));
                 Click(form, "≡  Логи");
                 PumpUntil(() => Shows(form, "Лог найден"));
                 Assert.Contains("строка лога", All(form).OfType<TextBox>().Single().Text);
@@ -70,9 +64,7 @@ public class WindowTests
                 PumpUntil(() => Shows(form, "Войти"));
             }
 
-            using var next = new MainForm();
-            next.Show();
-            PumpUntil(() => Shows(next, "Войти"));
+            using var next = Open("Войти");
         });
     }
 }
