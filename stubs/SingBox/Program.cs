@@ -13,15 +13,19 @@ internal static class Program
             Console.Error.WriteLine("FATAL usage: sing-box run -c FILE");
             return 2;
         }
+        return Run(args[2]);
+    }
 
+    private static int Run(string file)
+    {
         JObject config;
         try
         {
-            config = JObject.Parse(File.ReadAllText(args[2]));
+            config = JObject.Parse(File.ReadAllText(file));
         }
         catch (Exception ex)
         {
-            Console.Error.WriteLine($"FATAL decode config at {args[2]}: {ex.Message}");
+            Console.Error.WriteLine($"FATAL decode config at {file}: {ex.Message}");
             return 1;
         }
 
@@ -29,7 +33,7 @@ internal static class Program
         var outbound = config["outbounds"]?.FirstOrDefault();
         if (inbound is null || outbound is null)
         {
-            Console.Error.WriteLine($"FATAL decode config at {args[2]}: missing {(inbound is null ? "inbound" : "outbound")}");
+            Console.Error.WriteLine($"FATAL decode config at {file}: missing {(inbound is null ? "inbound" : "outbound")}");
             return 1;
         }
 

@@ -4,9 +4,17 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using SanVPN.Stubs;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace SanVPN.Windows.Tests;
+
+// All tests share the API stand-in, the user's SanVPN folder and the UI thread, so they run one at a time in one collection.
+[CollectionDefinition(nameof(SanVpnCollection))]
+public sealed class SanVpnCollection : ICollectionFixture<SanVpnCollection.Api>
+{
+    public sealed class Api
+    {
+        public Api() => TestSupport.StartApi();
+    }
+}
 
 // Accounts of the stand-in's accounts.json: the tests make Anna paid, Ivan stays unpaid.
 internal static class TestSupport
@@ -16,7 +24,7 @@ internal static class TestSupport
     public const string Ivan = "ivan@sanvpn.example";
     public const string IvanPassword = "ivan-2026";
 
-    public static ApiStub Api { get; private set; } = StartApi();
+    public static ApiStub Api { get; private set; } = null!;
 
     public static ApiStub StartApi() => Api = new ApiStub(ConfigurationManager.AppSettings["ApiBaseUrl"], AppContext.BaseDirectory);
 

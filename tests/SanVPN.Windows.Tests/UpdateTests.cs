@@ -2,6 +2,7 @@ using static SanVPN.Windows.Tests.TestSupport;
 
 namespace SanVPN.Windows.Tests;
 
+[Collection(nameof(SanVpnCollection))]
 public class UpdateTests : IDisposable
 {
     private readonly string _installedMark = Path.Combine(AppContext.BaseDirectory, "unins000.exe");

@@ -4,6 +4,7 @@ using static SanVPN.Windows.Tests.TestSupport;
 
 namespace SanVPN.Windows.Tests;
 
+[Collection(nameof(SanVpnCollection))]
 public class VpnTests
 {
     [Fact]
