@@ -92,7 +92,7 @@ internal static class TestSupport
 
     public static void Click(Control root, string text) => All(root).OfType<Button>().First(b => b.Text == text).PerformClick();
 
-    // Answers the next warning box of the window with OK and gives its text.
+    // Answers the next warning box of the window with OK and gives its text (Mono's MessageBox form keeps it in msgbox_text).
     public static Func<string?> AnswerWarnings()
     {
         string? text = null;
