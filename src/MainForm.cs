@@ -69,11 +69,16 @@ public sealed class MainForm : Form
             _state = await _api.MeAsync(_cts.Token);
             RenderApp();
         }
-        catch
+        catch (InvalidOperationException)
         {
             _api.Logout();
             _state = null;
             RenderLogin();
+        }
+        catch
+        {
+            // No answer from the API (network, timeout, closing window): the saved session stays.
+            RenderApp();
         }
         finally
         {
@@ -83,6 +88,7 @@ public sealed class MainForm : Form
 
     private void RenderLogin()
     {
+        DisposeChildren(_root);
         _root.Controls.Clear();
 
         var grid = new TableLayoutPanel
@@ -171,6 +177,7 @@ public sealed class MainForm : Form
 
     private void RenderApp()
     {
+        DisposeChildren(_root);
         _root.Controls.Clear();
 
         var shell = new TableLayoutPanel
@@ -974,6 +981,22 @@ public sealed class MainForm : Form
             child.Location = new Point(Math.Max(0, (host.Width - child.Width) / 2), Math.Max(0, (host.Height - child.Height) / 2));
         };
         return host;
+    }
+
+    // Controls.Clear only detaches: the old surface's controls, and the fonts they set for themselves, are disposed here.
+    private static void DisposeChildren(Control parent)
+    {
+        foreach (var control in parent.Controls.Cast<Control>().ToList())
+        {
+            DisposeChildren(control);
+            var font = control.Font;
+            var ownFont = !ReferenceEquals(font, parent.Font);
+            control.Dispose();
+            if (ownFont)
+            {
+                font.Dispose();
+            }
+        }
     }
 
     private void SetBusy(bool busy)

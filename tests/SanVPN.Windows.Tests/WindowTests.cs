@@ -54,12 +54,29 @@ public class WindowTests
     {
         await new SanVpnApi().LoginAsync(Ivan, IvanPassword, CancellationToken.None);
         File.AppendAllText(AppPaths.LogFile, "строка лога" + Environment.NewLine);
+        Api.Dispose();
+        try
+        {
+            OnUiThread(() =>
+            {
+                using var offline = Open("Выйти");
+                Assert.True(Shows(offline, "—"));
+            });
+        }
+        finally
+        {
+            StartApi();
+        }
+
         OnUiThread(() =>
         {
             using (var form = Open(Ivan))
             {
+                var home = All(form).OfType<Label>().Single(label => label.Text == Ivan);
                 Click(form, "≡  Логи");
                 PumpUntil(() => Shows(form, "Лог найден"));
+                Assert.True(home.IsDisposed);
+                Assert.ThrowsAny<ArgumentException>(() => home.Font.GetHeight());
                 Assert.Contains("строка лога", All(form).OfType<TextBox>().Single().Text);
                 Click(form, "Выйти");
                 PumpUntil(() => Shows(form, "Войти"));
