@@ -833,7 +833,7 @@ public sealed class MainForm : Form
 
     private TextBox Input(string placeholder, bool password = false)
     {
-        var box = new TextBox
+        return new TextBox
         {
             Width = 374,
             Height = 44,
@@ -845,7 +845,6 @@ public sealed class MainForm : Form
             UseSystemPasswordChar = password,
             Margin = new Padding(0)
         };
-        return box;
     }
 
     private SanButton PrimaryButton(string text, int width)
